@@ -24,6 +24,7 @@ namespace MqttDemo
         static int QualityOfServiceLevel = 0;
         static void Main(string[] args)
         {
+            if (args.Length > 0) ServerUrl = args[0];
             MqttClient();
             Console.ReadKey();
         }
