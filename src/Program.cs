@@ -133,6 +133,7 @@ namespace MqttDemo
                 else if (Operator.Equals("QueryCmd-ACK"))
                 {
                     int CmdCode = (int)ReceiveMessage["CmdCode"];
+                    Console.WriteLine("查询命令应答：" + CmdCode);
                 }
                 else if (Operator.Equals("CheckCode"))
                 {

@@ -83,6 +83,13 @@ public class ProgramTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task QueryCmdAckIsReported()
+    {
+        await Send("{\"Operator\":\"QueryCmd-ACK\",\"CmdCode\":\"1\"}");
+        WaitFor(() => Output().Contains("查询命令应答：1"));
+    }
+
+    [Fact]
     public async Task MessagesThatCannotBeReadArePrintedAndNotAnswered()
     {
         await Send("not json");
