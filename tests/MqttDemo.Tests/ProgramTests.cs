@@ -70,7 +70,7 @@ public class ProgramTests : IAsyncLifetime
     public async Task IsConnectIsAnsweredWithTheTime()
     {
         await Send("{\"Operator\":\"IsConnect\"}");
-        Assert.Matches(new Regex(@"^\d{17}$"), (string)Reply("IsConnect-ACK")["DateTime"]);
+        Assert.Matches(@"^\d{17}$", (string)Reply("IsConnect-ACK")["DateTime"]);
     }
 
     [Fact]
@@ -95,7 +95,7 @@ public class ProgramTests : IAsyncLifetime
         await Send("not json");
         await Send("{\"MessageId\":\"42\"}");
         WaitFor(() => Regex.Matches(Output(), "接收消息：").Count == 2);
-        // An IsConnect sent after them is answered first of all: they were answered with nothing.
+        // Only the IsConnect sent after them is answered.
         await Send("{\"Operator\":\"IsConnect\"}");
         Reply("IsConnect-ACK");
         Assert.Equal(2, received.Count);
