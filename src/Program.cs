@@ -79,10 +79,9 @@ namespace MqttDemo
                 string Topic = "CR/" + ControllerId;
                 if (mqttClient == null)
                     return;
-                // The reconnect is not awaited, so IsConnected is usually still false on the next
-                // check and the message is dropped silently.
+                // The reconnect is waited for; if it fails, the catch below reports it.
                 if (!mqttClient.IsConnected)
-                    mqttClient.ConnectAsync(options);
+                    mqttClient.ConnectAsync(options).GetAwaiter().GetResult();
                 if (!mqttClient.IsConnected)
                 {
                     return;

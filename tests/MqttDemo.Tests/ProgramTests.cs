@@ -102,9 +102,14 @@ public class ProgramTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task BrokerStopIsPrinted()
+    public async Task BrokerStopIsPrintedAndPublishReconnects()
     {
         await broker.StopAsync(new MqttServerStopOptions());
         WaitFor(() => Output().Contains("与服务器断开连接"));
+        await broker.StartAsync();
+        await controller.ConnectAsync(controller.Options);
+        await controller.SubscribeAsync("CR/1");
+        Program.Publish(1, "{\"Operator\":\"Sent\"}");
+        Reply("Sent");
     }
 }
