@@ -37,14 +37,13 @@ namespace MqttDemo
                 // and the next use of mqttClient then throws.
                 mqttClient = mqttFactory.CreateMqttClient() as MqttClient;
                 options = new MqttClientOptionsBuilder().WithTcpServer(ServerUrl, Convert.ToInt32(Port)).WithCredentials(UserId, Password).WithClientId("ISCS").Build();
-                // ConnectAsync is not awaited, so the handlers below are attached while the
-                // connection may already be in progress; exceptions from the connect task are not
-                // caught by this try block.
-                mqttClient.ConnectAsync(options);
 
                 mqttClient.ConnectedHandler = new MqttClientConnectedHandlerDelegate(Connected);
                 mqttClient.DisconnectedHandler = new MqttClientDisconnectedHandlerDelegate(Disconnected);
                 mqttClient.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate(MqttApplicationMessageReceived);
+                // The handlers are attached before the connect, and the connect is waited for, so its
+                // exceptions reach the catch below.
+                mqttClient.ConnectAsync(options).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
