@@ -101,9 +101,8 @@ namespace MqttDemo
                     mqttApplicationMessageBuilder = mqttApplicationMessageBuilder.WithExactlyOnceQoS();
                 }
                 var mqttApplicationMessage = mqttApplicationMessageBuilder.Build();
-                // PublishAsync is not awaited; a failure in the returned task never reaches the
-                // catch below.
-                mqttClient.PublishAsync(mqttApplicationMessage);
+                // PublishAsync is waited for, so a failure reaches the catch below.
+                mqttClient.PublishAsync(mqttApplicationMessage).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
