@@ -45,7 +45,7 @@ namespace MQTTnet.Client
 
         public MqttClient()
         {
-            // The handlers are read when each event fires, so they may be set after ConnectAsync.
+            // The handlers are read when each event fires, as Program.cs sets them after creating the client.
             client.ConnectedAsync += e => ConnectedHandler?.Handle(new MqttClientConnectedEventArgs()) ?? Task.CompletedTask;
             client.DisconnectedAsync += e => DisconnectedHandler?.Handle(new MqttClientDisconnectedEventArgs()) ?? Task.CompletedTask;
             client.ApplicationMessageReceivedAsync += e =>
